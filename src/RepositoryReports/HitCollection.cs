@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using QuickGraph;
+using QuikGraph;
 using System.Data;
-using QuickGraph.Algorithms;
+using QuikGraph.Algorithms;
 using System.Collections;
 
 namespace RepositoryReports

@@ -3,8 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Collections.Specialized;
-using QuickGraph.Algorithms;
-using QuickGraph;
+using QuikGraph.Algorithms;
+using QuikGraph;
 
 namespace RepositoryReports
 {

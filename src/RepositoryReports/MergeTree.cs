@@ -2,10 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using QuickGraph;
+using QuikGraph;
 using System.IO;
 using System.Data;
-using QuickGraph.Algorithms;
+using QuikGraph.Algorithms;
 
 namespace RepositoryReports
 {

@@ -470,6 +470,16 @@ FROM terminal_mod_info";
          modAdapter.Update(terminalModDataTable);
       }
 
+      /// <summary>
+      /// Reads the modification identifiers recorded in a warehouse database.
+      /// </summary>
+      public IEnumerable<IModificationIdentifier> GetModificationIdentifiersFromCandidateWarehouse(string candidateWarehouse)
+      {
+         var sql = "SELECT ModificationSetId, ModificationId FROM included_modification";
+         foreach (DataRow row in GetDataTableFromQuery(candidateWarehouse, sql).Rows)
+            yield return new ModificationIdentifier(row["ModificationSetId"].ToString(), Convert.ToInt32(row["ModificationId"]));
+      }
+
        public IEnumerable<string> ExportPufHomeXmls(IEnumerable<string> pufHomes, string xmlFileFolder)
       {
          IList<string> xmlFilePaths = new List<string>();

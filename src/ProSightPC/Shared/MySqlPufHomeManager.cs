@@ -1232,7 +1232,7 @@ namespace ProSightPC.Shared
                     foreach (long hitId in hitMap.Keys)
                     {
                         sb.Append("?hit" + count.ToString() + ", ");
-                        command.Parameters.Add("?hit" + count.ToString(), hitId);
+                        command.Parameters.AddWithValue("?hit" + count.ToString(), hitId);
                         ++count;
                     }
                     sb.Remove(sb.Length - 2, 2);

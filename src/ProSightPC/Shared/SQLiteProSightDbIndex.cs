@@ -274,6 +274,71 @@ select (select count(*) from project) as ProjectCount,
         }
 
         /// <summary>
+        /// The twin of GetFixedModDataTable over terminal_mod_info: ID, Name, Terminus, Monoisotopic
+        /// Mass, Average Mass. ID is hidden and generated, and the next four columns reject nulls.
+        /// </summary>
+        public DataTable GetTerminalModDataTable()
+        {
+            var dataTable = new DataTable("Terminal Mods");
+            var dataAdapter = GetTerminalModDataAdapter();
+            dataAdapter.FillSchema(dataTable, SchemaType.Source);
+            dataTable.Columns[0].ColumnMapping = MappingType.Hidden;
+            dataTable.Columns[0].AutoIncrement = true;
+            dataTable.Columns[0].ReadOnly = true;
+            dataTable.Columns[1].AllowDBNull = false;
+            dataTable.Columns[2].AllowDBNull = false;
+            dataTable.Columns[3].AllowDBNull = false;
+            dataTable.Columns[4].AllowDBNull = false;
+
+            dataAdapter.Fill(dataTable);
+
+            return dataTable;
+        }
+
+        private SQLiteDataAdapter GetTerminalModDataAdapter()
+        {
+            return new SQLiteDataAdapter("SELECT id AS ID, mod_name AS Name, terminus AS Terminus, monoMass AS 'Monoisotopic Mass', avMass AS 'Average Mass' FROM terminal_mod_info", GetOpenCoreConnection());
+        }
+
+        /// <summary>
+        /// Takes a table from GetTerminalModDataTable and applies its changes as UpdateFixedMods does.
+        /// </summary>
+        public void UpdateTerminalMods(DataTable terminalModDataTable)
+        {
+            SQLiteDataAdapter dataAdapter = GetTerminalModDataAdapter();
+            var cb = new SQLiteCommandBuilder(dataAdapter);
+
+            dataAdapter.InsertCommand = cb.GetInsertCommand();
+            dataAdapter.DeleteCommand = cb.GetDeleteCommand();
+            dataAdapter.UpdateCommand = cb.GetUpdateCommand();
+
+            dataAdapter.Update(terminalModDataTable);
+        }
+
+        /// <summary>
+        /// A missing patch yields a null scalar, which converts to 0.
+        /// </summary>
+        public int GetPatchId(string patchName)
+        {
+            using (SQLiteConnection connection = GetOpenCoreConnection())
+            {
+                return Convert.ToInt32(ExecuteScalar("SELECT id FROM patch_info WHERE name=@name", connection, null,
+                    new Dictionary<string, object> { { "@name", patchName } }));
+            }
+        }
+
+        public IEnumerable<int> GetInstalledPatchIds()
+        {
+            using (SQLiteConnection connection = GetOpenCoreConnection())
+            {
+                foreach (DataRow row in GetDataTableFromQuery("SELECT id FROM patch_info", connection).Rows)
+                {
+                    yield return Convert.ToInt32(row["id"]);
+                }
+            }
+        }
+
+        /// <summary>
         /// Reads the modification identifiers recorded in a warehouse. Throws if ModificationId
         /// does not convert to an integer.
         /// </summary>

@@ -29,7 +29,7 @@ namespace ProSightPC.Shared
                 // Removes markers such as "(12)", i.e. digits inside parentheses, so "AC(4)DE"
                 // becomes "ACDE" before the masses are recomputed.
                 string unmodifiedSequence = System.Text.RegularExpressions.Regex.Replace(isoform.Sequence, @"\(\d+\)", string.Empty);
-                MassPair newMasses = Tools.Utility.GetUnmodifiedSequenceMass(unmodifiedSequence, InfoProvider);
+                MassPair newMasses = TopDown.Tools.Utility.GetUnmodifiedSequenceMass(unmodifiedSequence, InfoProvider);
 
                 // The sequence and both masses are replaced together so the stored masses always
                 // match the stripped sequence.
@@ -40,7 +40,7 @@ namespace ProSightPC.Shared
 
             // Shuffling comes last so that the mass already set still holds: a shuffle keeps the
             // same residues.
-            isoform.Sequence = Tools.RandomUtility.Shuffle(isoform.Sequence);
+            isoform.Sequence = TopDown.Tools.RandomUtility.Shuffle(isoform.Sequence);
         }
     }
 }

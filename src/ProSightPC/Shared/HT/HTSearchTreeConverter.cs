@@ -125,7 +125,7 @@ namespace ProSightPC.Shared.HT
                 // of n residues needs n+1 fragments.
                 var compiler = new SequenceTagCompiler
                 {
-                    CompilerTolerance = Tolerance.Create(stsp.CompilerTolerance, MassUnit.Ppm), 
+                    CompilerTolerance = TopDown.Tolerance.Create(stsp.CompilerTolerance, TopDown.MassUnit.Ppm), 
                     MaxTags = 1000, 
                     RemoveWaterLosses = true, 
                     MinimumFragmentsUsed = stsp.MinimumTagSize + 1, 

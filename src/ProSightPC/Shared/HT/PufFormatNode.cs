@@ -67,7 +67,7 @@ namespace ProSightPC.Shared.HT
 
                     search = PufConvertUtility.GetSearch(sequenceTagNode.CompilerTolerance, sequenceTagNode.CompilerMaxTags, sequenceTagNode.CompilerMinTagSize, 
                         sequenceTagNode.CompilerFragmentMassType, sequenceTagNode.CompilerMinScore, sequenceTagNode.SearchTarget, 
-                        sequenceTagNode.AminoAcidProvider, node.SequenceTagHits.Cast<SequenceTagHit>().ToList(), sequenceTagNode.GetTags(targetHistory), targetHistory.Target,
+                        sequenceTagNode.AminoAcidProvider, node.SequenceTagHits.Cast<TopDown.SequenceTag.SequenceTagHit>().ToList(), sequenceTagNode.GetTags(targetHistory), targetHistory.Target,
                         _mySqlStandardInformationProvider);
                 }
                 else

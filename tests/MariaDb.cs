@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using MySql.Data.MySqlClient;
+
+namespace ProSightPC.Shared.Tests
+{
+    /// <summary>
+    /// The tests' access to the MariaDB server the library uses by default (localhost:3306, root,
+    /// empty password): unique database names, plain statements, and DB_index loaded from install/.
+    /// </summary>
+    public static class MariaDb
+    {
+        private static readonly object IndexLock = new object();
+        private static bool _indexLoaded;
+
+        public static string UniqueName(string prefix)
+        {
+            return prefix + "_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        }
+
+        public static MySqlConnection Open(string database = "mysql")
+        {
+            var connection = new MySqlConnection("Server=localhost;Port=3306;Uid=root;Pwd=;SslMode=None;Database=" + database);
+            connection.Open();
+            return connection;
+        }
+
+        public static object Scalar(string database, string sql)
+        {
+            using (MySqlConnection connection = Open(database))
+            using (var command = new MySqlCommand(sql, connection))
+            {
+                return command.ExecuteScalar();
+            }
+        }
+
+        public static void Execute(string database, string sql)
+        {
+            using (MySqlConnection connection = Open(database))
+            {
+                new MySqlScript(connection, sql).Execute();
+            }
+        }
+
+        /// <summary>
+        /// Loads install/cgi-bin/config/DB_index.sql once per run; loading it again changes nothing.
+        /// </summary>
+        public static void EnsureDbIndex()
+        {
+            lock (IndexLock)
+            {
+                if (!_indexLoaded)
+                {
+                    Execute("mysql", File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cgi-bin", "config", "DB_index.sql")));
+                    _indexLoaded = true;
+                }
+            }
+        }
+    }
+}
