@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using Xunit;
+
+// Tests share the per-user folder's core.db, DB_index and the server: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ProSightPC.Shared.Tests
 {
@@ -24,6 +28,56 @@ namespace ProSightPC.Shared.Tests
         public void Dispose()
         {
             Directory.Delete(Path, true);
+        }
+    }
+}
+
+namespace ProSightPC.Shared.Tests
+{
+    using System.Data.SQLite;
+
+    /// <summary>
+    /// The per-user folder of the test run ($HOME is set by test.runsettings) and test data files.
+    /// </summary>
+    public static class TestData
+    {
+        private static readonly object DefaultFolderLock = new object();
+
+        public static string BaseDirectory
+        {
+            get { return AppDomain.CurrentDomain.BaseDirectory; }
+        }
+
+        /// <summary>
+        /// Makes the per-user folder from the install files copied beside the tests, as the
+        /// program does at start.
+        /// </summary>
+        public static void EnsureDefaultFolder()
+        {
+            lock (DefaultFolderLock)
+            {
+                ProSightUtility.CreateDefaultFolder(BaseDirectory);
+            }
+        }
+
+        /// <summary>
+        /// Creates an empty repository file with the tables of data/repository.sql.
+        /// </summary>
+        public static void CreateRepository(string file)
+        {
+            Execute(file, File.ReadAllText(System.IO.Path.Combine(BaseDirectory, "data", "repository.sql")));
+        }
+
+        public static void Execute(string file, string sql)
+        {
+            using (var connection = new SQLiteConnection("Data Source=" + file))
+            {
+                connection.Open();
+                using (var command = new SQLiteCommand(sql, connection))
+                {
+                    command.ExecuteNonQuery();
+                }
+            }
         }
     }
 }

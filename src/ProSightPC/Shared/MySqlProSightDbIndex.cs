@@ -379,7 +379,7 @@ namespace ProSightPC.Shared
             foreach (var kvp in nameToNewTier)
             {
                IDictionary<string, object> parameters = new Dictionary<string, object>();
-               parameters.Add("??name", kvp.Key);
+               parameters.Add("?name", kvp.Key);
                parameters.Add("?tier", kvp.Value);
                ExecuteNonQuery(sql, connection, null, parameters);
             }

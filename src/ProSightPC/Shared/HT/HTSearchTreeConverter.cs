@@ -275,7 +275,7 @@ namespace ProSightPC.Shared.HT
                     }
 
                     // Throws if the destination was already removed but has no entry in nodes.
-                    return this.Convert(predefinedSearches[action.Destination], predefinedSearches, nodes);
+                    return nodes[action.Destination] = this.Convert(predefinedSearches[action.Destination], predefinedSearches, nodes);
                 case "save":
                     return new WritePufHTNode(action.Destination, null, _mySqlStandardInformationProvider);
                 case "load":

@@ -165,11 +165,11 @@ namespace ProSightPC.Shared.Retriever
                         var sb = new StringBuilder();
                         foreach (var fixedMod in _fixedModifications)
                         {
-                            // Each bound is shifted by the form's value in the column named after
+                            // Each bound is lowered by the form's value in the column named after
                             // the modification's target symbol, times the modification's mass of
                             // the chosen type. The shift is computed per row in SQL, so it differs
                             // between forms.
-                            sb.Append($" + (PF.{fixedMod.Target.Symbol} * {(_precursorMassType == MassType.Monoisotopic ? fixedMod.MonoisotopicMass : fixedMod.AverageMass)})");
+                            sb.Append($" - (PF.{fixedMod.Target.Symbol} * {(_precursorMassType == MassType.Monoisotopic ? fixedMod.MonoisotopicMass : fixedMod.AverageMass)})");
                         }
                         fixedModTerms = sb.ToString();
                     }
