@@ -39,16 +39,18 @@ namespace ProSightPC.Shared.Tests
             TestData.Execute(file, "INSERT INTO project (ph_project_id, title) VALUES (1, 'p'); INSERT INTO file (ph_file_id, ph_project_id, path) VALUES (1, 1, 'a.puf');");
             for (int i = 1; i <= experiments; i++)
             {
-                TestData.Execute(file, "INSERT INTO ms_ms_experiment (ph_ms_ms_experiment_id, ph_file_id, exp, fragmentation_method) VALUES (" + i + ", 1, " + i + ", 'CID')");
+                TestData.Execute(file, "INSERT INTO ms_ms_experiment (ph_ms_ms_experiment_id, ph_file_id, exp, fragmentation_method) VALUES (@p0, 1, @p0, 'CID')", i);
             }
         }
 
-        private static object CoreScalar(string sql)
+        private static object CoreScalar(string sql, string name = null)
         {
             using (var connection = new SQLiteConnection("Data Source=" + ProSightUtility.GetCoreDatabaseFilePath()))
             {
                 connection.Open();
-                return new SQLiteCommand(sql, connection).ExecuteScalar();
+                var command = new SQLiteCommand(sql, connection);
+                command.Parameters.AddWithValue("@name", name);
+                return command.ExecuteScalar();
             }
         }
 
@@ -153,8 +155,8 @@ namespace ProSightPC.Shared.Tests
             row["Average Mass"] = 1.6;
             mods.Rows.Add(row);
             update(mods);
-            string where = " FROM " + table + " WHERE " + nameColumn + " = '" + name + "'";
-            Assert.Equal(1.5, CoreScalar("SELECT monoMass" + where));
+            string where = " FROM " + table + " WHERE " + nameColumn + " = @name";
+            Assert.Equal(1.5, CoreScalar("SELECT monoMass" + where, name));
 
             mods = get();
             row = mods.Select("Name = '" + name + "'").Single();
@@ -166,7 +168,7 @@ namespace ProSightPC.Shared.Tests
             mods = get();
             mods.Select("Name = '" + name + "'").Single().Delete();
             update(mods);
-            Assert.Equal(0L, CoreScalar("SELECT count(*)" + where));
+            Assert.Equal(0L, CoreScalar("SELECT count(*)" + where, name));
             Assert.Equal(before, get().Rows.Count);
         }
 

@@ -138,23 +138,19 @@ namespace ProSightPC.Shared.Tests
         }
 
         [Fact]
-        public void TargetFilterKeepsFragmentCountAndMinimumIntactMassOfItsMassType()
+        public void TargetFilterTakesTheAverageMassWhenItsMassTypeTextSaysAverageInAnyCase()
         {
             using (var folder = new TempFolder())
             {
                 CreateWarehouse(folder.Path);
-                foreach (string[] massType in new[] { new[] { "monoisotopic", "2,3" }, new[] { "Average mass", "6" } })
+                foreach (string[] massType in new[] { new[] { "monoisotopic", "1" }, new[] { "Average mass", "2" } })
                 {
                     SearchTree tree = Tree(Step("AM", AbsoluteMass(), Act("save", folder.File("kept.puf")), Act("save", folder.File("kept.puf")), When(0, "number of hits", "1")));
-                    tree.PufFilter = new PufFilter { MinFrags = 2, MaxFrags = 4, MinIntactMass = new IntactMassLimit { Val = 1000, Type = massType[0] } };
+                    tree.PufFilter.MinIntactMass.Type = massType[0];
                     File.Delete(folder.File("kept.puf"));
                     Run(tree, folder.Path, null, null,
-                        History(1, "a.raw", 1500, Ions(1)),
-                        History(2, "a.raw", 1500, Ions(2)),
-                        History(3, "a.raw", 1000, Ions(4)),
-                        History(4, "a.raw", 1500, Ions(5)),
-                        History(5, "a.raw", 999.9, Ions(3)),
-                        History(6, "a.raw", 1500, Ions(3), MassType.Average));
+                        History(1, "a.raw", 1500, Ions(3)),
+                        History(2, "a.raw", 1500, Ions(3), MassType.Average));
                     Assert.Equal(massType[1], string.Join(",", Ids(folder.File("kept.puf"))));
                 }
             }

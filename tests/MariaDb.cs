@@ -25,20 +25,44 @@ namespace ProSightPC.Shared.Tests
             return connection;
         }
 
-        public static object Scalar(string database, string sql)
+        /// <summary>
+        /// A command on the database with the values as parameters @p0, @p1, ...
+        /// </summary>
+        private static MySqlCommand Command(MySqlConnection connection, string sql, object[] values)
+        {
+            var command = new MySqlCommand(sql, connection);
+            for (int i = 0; i < values.Length; i++)
+            {
+                command.Parameters.AddWithValue("@p" + i, values[i]);
+            }
+            return command;
+        }
+
+        public static object Scalar(string database, string sql, params object[] values)
         {
             using (MySqlConnection connection = Open(database))
-            using (var command = new MySqlCommand(sql, connection))
+            using (MySqlCommand command = Command(connection, sql, values))
             {
                 return command.ExecuteScalar();
             }
         }
 
-        public static void Execute(string database, string sql)
+        /// <summary>
+        /// Runs a script, or, when values are given, statements with them as parameters.
+        /// </summary>
+        public static void Execute(string database, string sql, params object[] values)
         {
             using (MySqlConnection connection = Open(database))
             {
-                new MySqlScript(connection, sql).Execute();
+                if (values.Length == 0)
+                {
+                    new MySqlScript(connection, sql).Execute();
+                    return;
+                }
+                using (MySqlCommand command = Command(connection, sql, values))
+                {
+                    command.ExecuteNonQuery();
+                }
             }
         }
 

@@ -171,6 +171,46 @@ INSERT INTO other_scores VALUES (1, 'c_score', 0.9);");
 
     public class HitMergerTests
     {
+        /// <summary>
+        /// A server repository holding fragment k of each hit as "B{k}" at 100 k + 0.5 Da plus the
+        /// hit's offset.
+        /// </summary>
+        private static string CreateRepository(Dictionary<long, int[]> fragments, Func<long, int, double> offset)
+        {
+            string database = MariaDb.UniqueName("merge");
+            MariaDb.Execute("mysql", "CREATE DATABASE " + database + ";");
+            MariaDb.Execute(database, "SET foreign_key_checks = 0;\n" +
+                File.ReadAllText(Path.Combine(TestData.BaseDirectory, "cgi-bin", "config", "pufhome_no_data.sql")));
+            object[] values = fragments.SelectMany(f => f.Value.SelectMany(k => new object[] { f.Key, k, "B" + k, 100 * k + 0.5 + offset(f.Key, k) })).ToArray();
+            MariaDb.Execute(database, "SET foreign_key_checks = 0; INSERT INTO matching_fragments (ph_hit_id, matching_fragment_id, name, theoretical_mass) VALUES "
+                + string.Join(", ", Enumerable.Range(0, values.Length / 4).Select(i => string.Format("(@p{0}, @p{1}, @p{2}, @p{3})", 4 * i, 4 * i + 1, 4 * i + 2, 4 * i + 3))) + ";", values);
+            return database;
+        }
+
+        /// <summary>
+        /// A report table with a visible row for each hit: its file, and its fragment count or DBNull.
+        /// </summary>
+        private static DataTable Report(params object[][] hits)
+        {
+            DataTable table = new SQLiteReportGenerator("r", 0, null, false, false, "", false, "", null).getEmptyDataTable();
+            foreach (object[] hit in hits)
+            {
+                DataRow dr = table.NewRow();
+                dr["File Name"] = hit[0];
+                dr["Hit ID"] = hit[1];
+                dr["Number of Matching Fragments"] = hit[2];
+                dr["Mass Diff ppm"] = 1.0;
+                dr["Visible"] = true;
+                table.Rows.Add(dr);
+            }
+            return table;
+        }
+
+        private static IEnumerable<long> VisibleHits(DataTable table)
+        {
+            return table.Rows.Cast<DataRow>().Where(r => (bool)r["Visible"]).Select(r => (long)r["Hit ID"]).OrderBy(h => h);
+        }
+
         [Fact]
         public void HitsSharingMostFragmentsMergeIntoTheBetterOneAndTheTreeIsWritten()
         {
@@ -183,33 +223,16 @@ INSERT INTO other_scores VALUES (1, 'c_score', 0.9);");
                 { 3, new[] { 1, 2, 3, 4, 5, 6, 21, 22, 23, 24, 25, 26 } },
                 { 4, new[] { 41, 42, 43, 44, 45 } }
             };
-            string database = MariaDb.UniqueName("merge");
-            MariaDb.Execute("mysql", "CREATE DATABASE " + database + ";");
+            string database = CreateRepository(fragments, (hit, k) => hit == 3 && k < 7 ? 0.0005 : 0);
             using (var folder = new TempFolder())
             {
                 try
                 {
-                    string values = string.Join(", ", fragments.SelectMany(f => f.Value.Select(k => string.Format(
-                        System.Globalization.CultureInfo.InvariantCulture, "({0}, {1}, 'B{1}', {2})", f.Key, k, 100 * k + 0.5 + (f.Key == 3 && k < 7 ? 0.0005 : 0)))));
-                    MariaDb.Execute(database, "SET foreign_key_checks = 0;\n" +
-                        File.ReadAllText(Path.Combine(TestData.BaseDirectory, "cgi-bin", "config", "pufhome_no_data.sql")) +
-                        "\nINSERT INTO matching_fragments (ph_hit_id, matching_fragment_id, name, theoretical_mass) VALUES " + values + ";");
-
-                    DataTable table = new SQLiteReportGenerator("r", 0, null, false, false, "", false, "", null).getEmptyDataTable();
-                    foreach (long hit in new long[] { 3, 1, 4, 2 })
-                    {
-                        DataRow dr = table.NewRow();
-                        dr["File Name"] = hit < 3 ? "a.raw" : "b.raw";
-                        dr["Hit ID"] = hit;
-                        dr["Number of Matching Fragments"] = fragments[hit].Length;
-                        dr["Mass Diff ppm"] = 1.0;
-                        dr["Visible"] = true;
-                        table.Rows.Add(dr);
-                    }
+                    DataTable table = Report(new long[] { 3, 1, 4, 2 }.Select(hit => new object[] { hit < 3 ? "a.raw" : "b.raw", hit, fragments[hit].Length }).ToArray());
 
                     string csv = folder.File("merge.csv");
                     new HitMerger(new MySqlPufHomeManager(), database, 5, 10, csv).merge(new DataView(table));
-                    Assert.Equal(new[] { 3L, 4L }, table.Rows.Cast<DataRow>().Where(r => (bool)r["Visible"]).Select(r => (long)r["Hit ID"]).OrderBy(h => h));
+                    Assert.Equal(new[] { 3L, 4L }, VisibleHits(table));
 
                     // Roots worst first (4, then 3); 1 merged into 3 and 2 into 1, each one column further right.
                     int hitColumn = table.Columns["Hit ID"].Ordinal;
@@ -228,6 +251,32 @@ INSERT INTO other_scores VALUES (1, 'c_score', 0.9);");
                 {
                     MariaDb.Execute("mysql", "DROP DATABASE " + database + ";");
                 }
+            }
+        }
+
+        [Fact]
+        public void AHitWithoutAFragmentCountIsHiddenInAMergeOverTwoFiles()
+        {
+            // In each file the second hit's fragments are all among the first's; tag hit 5 has no
+            // fragments and no count.
+            var fragments = new Dictionary<long, int[]>
+            {
+                { 1, new[] { 1, 2, 3, 4, 5, 6 } },
+                { 2, new[] { 1, 2, 3, 4 } },
+                { 3, new[] { 21, 22, 23, 24, 25, 26 } },
+                { 4, new[] { 21, 22, 23, 24 } }
+            };
+            string database = CreateRepository(fragments, (hit, k) => 0);
+            try
+            {
+                DataTable table = Report(new object[] { "a.raw", 1L, 6 }, new object[] { "a.raw", 2L, 4 }, new object[] { "a.raw", 5L, DBNull.Value },
+                    new object[] { "b.raw", 3L, 6 }, new object[] { "b.raw", 4L, 4 });
+                new HitMerger(new MySqlPufHomeManager(), database, 5, 10).merge(new DataView(table));
+                Assert.Equal(new[] { 1L, 3L }, VisibleHits(table));
+            }
+            finally
+            {
+                MariaDb.Execute("mysql", "DROP DATABASE " + database + ";");
             }
         }
     }

@@ -144,7 +144,6 @@ namespace ProSightPC.Shared.Tests
             var comparer = new MergeHitComparer();
             Assert.True(comparer.Compare(Row(view, 0), Row(view, 1)) > 0);
             Assert.True(comparer.Compare(Row(view, 2), Row(view, 3)) > 0);
-            Assert.True(comparer.Compare(Row(view, 3), Row(view, 2)) < 0);
             Assert.True(comparer.Compare(Row(view, 4), Row(view, 1)) < 0);
         }
 

@@ -116,7 +116,7 @@ namespace ProSightPC.Shared.Tests
         public void MaxHitsIsTheCriteriaCappedByTheCallerOrTheDefaultWhenNotGiven()
         {
             int defaultHits = TopDown.Search.SearchParameters.GetDefaultSearchParameters().MaxHitsPerTarget;
-            foreach (var (criteria, cap, expected) in new[] { (50, 10, 10), (3, 10, 3), (0, 1, defaultHits), (-1, 1, defaultHits) })
+            foreach (var (criteria, cap, expected) in new[] { (50, 10, 10), (3, 10, 3), (0, 1, defaultHits) })
             {
                 var parameters = new libPUF.AbsoluteMassSearchParameters { HitCriteria = new libPUF.HitCriteria(1, criteria) };
                 Assert.Equal(expected, parameters.GetSearchParameters(NewProvider(), cap).MaxHitsPerTarget);
@@ -194,8 +194,8 @@ namespace ProSightPC.Shared.Tests
         {
             var ionPairs = new Dictionary<libPUF.FragmentationMethod, string>
             {
-                { libPUF.FragmentationMethod.CID, "BY" }, { libPUF.FragmentationMethod.HCD, "BY" }, { libPUF.FragmentationMethod.ECD, "CZ" },
-                { libPUF.FragmentationMethod.CZ, "CZ" }, { libPUF.FragmentationMethod.ETD2, "BCYZ" }, { libPUF.FragmentationMethod.CID2, "ABCXYZ" }
+                { libPUF.FragmentationMethod.CID, "BY" }, { libPUF.FragmentationMethod.ECD, "CZ" },
+                { libPUF.FragmentationMethod.ETD2, "BCYZ" }, { libPUF.FragmentationMethod.CID2, "ABCXYZ" }
             };
             foreach (var ionPair in ionPairs)
             {

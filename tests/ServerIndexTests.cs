@@ -21,9 +21,9 @@ namespace ProSightPC.Shared.Tests
             MariaDb.EnsureDbIndex();
         }
 
-        private static object Index(string sql)
+        private static object Index(string sql, params object[] values)
         {
-            return MariaDb.Scalar("DB_index", sql);
+            return MariaDb.Scalar("DB_index", sql, values);
         }
 
         [Fact]
@@ -35,11 +35,11 @@ namespace ProSightPC.Shared.Tests
             {
                 MariaDb.Execute("mysql", "CREATE DATABASE " + name + "; USE " + name + ";"
                     + " CREATE TABLE protein_form (fid INT, seq VARCHAR(64)) ENGINE=MyISAM;"
-                    + " INSERT INTO protein_form VALUES (1, 'MAC(37)DE');"
-                    + " INSERT INTO DB_index.db_info (db_name, description, organism, strain, annotated_by, basic_seq, protein_forms, size, last_update)"
-                    + " VALUES ('" + name + "', 'test warehouse', 'yeast', 'S288C', 'tester', 1, 1, 0.5, '2024-03-05');"
-                    + " INSERT INTO DB_index.db_by_ptm (DB_ID, PTM_type, count) SELECT id, 2, 3 FROM DB_index.db_info WHERE db_name = '" + name + "';"
-                    + " INSERT INTO DB_index.db_by_ptm (DB_ID, PTM_type, count) SELECT id, 3, 0 FROM DB_index.db_info WHERE db_name = '" + name + "';");
+                    + " INSERT INTO protein_form VALUES (1, 'MAC(37)DE');");
+                MariaDb.Execute("DB_index", "INSERT INTO db_info (db_name, description, organism, strain, annotated_by, basic_seq, protein_forms, size, last_update)"
+                    + " VALUES (@p0, 'test warehouse', 'yeast', 'S288C', 'tester', 1, 1, 0.5, '2024-03-05');"
+                    + " INSERT INTO db_by_ptm (DB_ID, PTM_type, count) SELECT id, 2, 3 FROM db_info WHERE db_name = @p0;"
+                    + " INSERT INTO db_by_ptm (DB_ID, PTM_type, count) SELECT id, 3, 0 FROM db_info WHERE db_name = @p0;", name);
 
                 Assert.True(_index.IsCandidateWarehouseInstalled(name));
                 Assert.True(_index.DoesDatabaseExist(name));
@@ -66,19 +66,19 @@ namespace ProSightPC.Shared.Tests
                 Assert.Equal(new object[] { "test warehouse", "yeast", new DateTime(2024, 3, 5) },
                     new object[] { imported.Description, imported.Organism, imported.LastUpdate });
                 // Only the link with a non-zero count travels.
-                Assert.Equal("2:3", Index("SELECT GROUP_CONCAT(p.PTM_type, ':', p.count) FROM db_by_ptm p JOIN db_info i ON i.id = p.DB_ID WHERE i.db_name = '" + copy + "'"));
+                Assert.Equal("2:3", Index("SELECT GROUP_CONCAT(p.PTM_type, ':', p.count) FROM db_by_ptm p JOIN db_info i ON i.id = p.DB_ID WHERE i.db_name = @p0", copy));
 
-                object ids = Index("SELECT GROUP_CONCAT(id) FROM db_info WHERE db_name IN ('" + name + "', '" + copy + "')");
+                object ids = Index("SELECT GROUP_CONCAT(id) FROM db_info WHERE db_name IN (@p0, @p1)", name, copy);
                 _index.DeleteCandidateWarehouse(name);
                 _index.DeleteCandidateWarehouse(copy);
                 Assert.False(_index.IsCandidateWarehouseInstalled(name) || _index.IsCandidateWarehouseInstalled(copy));
                 Assert.False(_index.DoesDatabaseExist(name) || _index.DoesDatabaseExist(copy));
-                Assert.Equal(0L, Index("SELECT COUNT(*) FROM db_by_ptm WHERE DB_ID IN (" + ids + ")"));
+                Assert.Equal(0L, Index("SELECT COUNT(*) FROM db_by_ptm WHERE FIND_IN_SET(DB_ID, @p0)", ids));
             }
             finally
             {
-                MariaDb.Execute("DB_index", string.Format("DELETE FROM db_by_ptm WHERE DB_ID IN (SELECT id FROM db_info WHERE db_name IN ('{0}', '{1}'));"
-                    + " DELETE FROM db_info WHERE db_name IN ('{0}', '{1}'); DROP DATABASE IF EXISTS {0}; DROP DATABASE IF EXISTS {1};", name, copy));
+                MariaDb.Execute("DB_index", "DELETE FROM db_by_ptm WHERE DB_ID IN (SELECT id FROM db_info WHERE db_name IN (@p0, @p1));"
+                    + " DELETE FROM db_info WHERE db_name IN (@p0, @p1); DROP DATABASE IF EXISTS " + name + "; DROP DATABASE IF EXISTS " + copy + ";", name, copy);
             }
         }
 

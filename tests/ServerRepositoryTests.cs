@@ -60,7 +60,7 @@ namespace ProSightPC.Shared.Tests
                 _manager.GetIons(hits, copy).GetIons().Select(v => v.Type + " " + v.Name + " " + v.Mass + " " + string.Join(",", v.Hits.OrderBy(h => h))));
 
             _manager.DeletePufHome(copy);
-            Assert.Null(MariaDb.Scalar("mysql", "SHOW DATABASES LIKE '" + copy + "'"));
+            Assert.Null(MariaDb.Scalar("mysql", "SHOW DATABASES LIKE @p0", copy));
         }
 
         [Fact]

@@ -68,13 +68,20 @@ namespace ProSightPC.Shared.Tests
             Execute(file, File.ReadAllText(System.IO.Path.Combine(BaseDirectory, "data", "repository.sql")));
         }
 
-        public static void Execute(string file, string sql)
+        /// <summary>
+        /// Runs the statements on the file, with the values as parameters @p0, @p1, ...
+        /// </summary>
+        public static void Execute(string file, string sql, params object[] values)
         {
             using (var connection = new SQLiteConnection("Data Source=" + file))
             {
                 connection.Open();
                 using (var command = new SQLiteCommand(sql, connection))
                 {
+                    for (int i = 0; i < values.Length; i++)
+                    {
+                        command.Parameters.AddWithValue("@p" + i, values[i]);
+                    }
                     command.ExecuteNonQuery();
                 }
             }

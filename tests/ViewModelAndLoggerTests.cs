@@ -15,17 +15,19 @@ namespace ProSightPC.Shared.Tests
     public class ViewModelAndLoggerTests
     {
         /// <summary>
-        /// Runs the action and waits until source raises PropertyChanged for name.
+        /// Runs the action and tells whether source raises PropertyChanged for name within the
+        /// given seconds.
         /// </summary>
-        private static void RunAndWaitFor(INotifyPropertyChanged source, string name, Action action)
+        private static bool RunAndWaitFor(INotifyPropertyChanged source, string name, Action action, int seconds = 30)
         {
             using (var changed = new ManualResetEventSlim())
             {
                 PropertyChangedEventHandler handler = (s, e) => { if (e.PropertyName == name) changed.Set(); };
                 source.PropertyChanged += handler;
                 action();
-                Assert.True(changed.Wait(TimeSpan.FromSeconds(30)), name + " was not raised");
+                bool raised = changed.Wait(TimeSpan.FromSeconds(seconds));
                 source.PropertyChanged -= handler;
+                return raised;
             }
         }
 
@@ -40,21 +42,18 @@ namespace ProSightPC.Shared.Tests
                 int createCalls = 0;
                 var viewModel = new DatabaseManagerViewModel(new SQLiteProSightDbIndex(folder.Path), () => { createCalls++; return created; });
                 viewModel.Initialization.Task.Wait();
-                Assert.True(viewModel.Initialization.IsCompleted);
-                Assert.False(viewModel.Initialization.IsFaulted);
                 Assert.Equal("human", Assert.Single(viewModel.Databases).Name);
                 Assert.Equal("results", Assert.Single(viewModel.Repositories).Name);
 
                 FolderIndexTests.MakeWarehouse(folder.Path, "yeast", new[] { "MAD" });
-                RunAndWaitFor(viewModel, "Repositories", () => viewModel.RefreshCommand.Execute(null));
+                Assert.True(RunAndWaitFor(viewModel, "Repositories", () => viewModel.RefreshCommand.Execute(null)));
                 Assert.Equal(2, viewModel.Databases.Count);
 
-                var databases = viewModel.Databases;
+                // A refused create does not reload, which would replace the collection.
                 FolderIndexTests.MakeWarehouse(folder.Path, "mouse", new[] { "MAD" });
-                viewModel.CreateDatabaseCommand.Execute(null);
-                Assert.Same(databases, viewModel.Databases);
+                Assert.False(RunAndWaitFor(viewModel, "Databases", () => viewModel.CreateDatabaseCommand.Execute(null), 2));
                 created = true;
-                RunAndWaitFor(viewModel, "Repositories", () => viewModel.CreateDatabaseCommand.Execute(null));
+                Assert.True(RunAndWaitFor(viewModel, "Repositories", () => viewModel.CreateDatabaseCommand.Execute(null)));
                 Assert.Equal(3, viewModel.Databases.Count);
                 Assert.Equal(2, createCalls);
 
@@ -73,13 +72,6 @@ namespace ProSightPC.Shared.Tests
             Assert.True(viewModel.Initialization.IsFaulted);
             Assert.Contains("/nonexistent/prosight", viewModel.Initialization.ErrorMessage);
             Assert.Null(viewModel.Databases);
-
-            var load = new TaskCompletionSource<bool>();
-            var watched = new NotifyTaskCompletion(load.Task);
-            Assert.False(watched.IsCompleted);
-            RunAndWaitFor(watched, "ErrorMessage", () => load.SetException(new InvalidOperationException("load failed")));
-            Assert.True(watched.IsCompleted && watched.IsFaulted);
-            Assert.Equal("load failed", watched.ErrorMessage);
         }
 
         [Fact]

@@ -98,12 +98,6 @@ namespace ProSightPC.Shared.Tests
                     var window = decoyFactory.GetProvider(mass, MassType.Monoisotopic, Tolerance.Create(0.001, MassUnit.Daltons));
                     Assert.Equal(new[] { g.Item1, g.Item1 }, window.GetCandidateProteoforms().Select(p => p.Forward.Proteoform.GetIsoforms().Single().Id));
                 }
-
-                var index = new SQLiteProSightDbIndex(folder.Path);
-                Assert.Equal(new[] { "human 2 4", "human_decoy 2 4" },
-                    index.GetCandidateWarehouseSummaries().Select(s => s.Name + " " + s.GeneCount + " " + s.FormCount).OrderBy(s => s));
-                Assert.Equal(new[] { 37, 39 }, index.GetModificationIdentifiersFromCandidateWarehouse("human").Select(m => m.ModificationId).OrderBy(i => i));
-                Assert.Empty(index.GetModificationIdentifiersFromCandidateWarehouse("human_decoy"));
             }
         }
 

@@ -254,7 +254,7 @@ namespace RepositoryReports
                 if (i >= 0 && repHits[i] == j)
                 {
                     // A kept row with zero or fewer fragments is still hidden.
-                    if (Convert.ToInt32(dv[j]["Number of Matching Fragments"]) <= 0)
+                    if (dv[j]["Number of Matching Fragments"] == DBNull.Value || Convert.ToInt32(dv[j]["Number of Matching Fragments"]) <= 0)
                     {
                         dv[j]["Visible"] = false;
                     }
