@@ -232,8 +232,12 @@ select (select count(*) from project) as ProjectCount,
         /// </summary>
         public DataTable GetFixedModDataTable()
         {
-            var dataTable = new DataTable("Fixed Mods");
-            var dataAdapter = GetFixedModDataAdapter();
+            return GetModDataTable("Fixed Mods", GetFixedModDataAdapter());
+        }
+
+        private static DataTable GetModDataTable(string tableName, SQLiteDataAdapter dataAdapter)
+        {
+            var dataTable = new DataTable(tableName);
             dataAdapter.FillSchema(dataTable, SchemaType.Source);
             dataTable.Columns[0].ColumnMapping = MappingType.Hidden;
             dataTable.Columns[0].AutoIncrement = true;
@@ -263,14 +267,18 @@ select (select count(*) from project) as ProjectCount,
         /// </summary>
         public void UpdateFixedMods(DataTable fixedModDataTable)
         {
-            SQLiteDataAdapter dataAdapter = GetFixedModDataAdapter();
+            UpdateMods(GetFixedModDataAdapter(), fixedModDataTable);
+        }
+
+        private static void UpdateMods(SQLiteDataAdapter dataAdapter, DataTable modDataTable)
+        {
             var cb = new SQLiteCommandBuilder(dataAdapter);
             
             dataAdapter.InsertCommand = cb.GetInsertCommand();
             dataAdapter.DeleteCommand = cb.GetDeleteCommand();
             dataAdapter.UpdateCommand = cb.GetUpdateCommand();
 
-            dataAdapter.Update(fixedModDataTable);
+            dataAdapter.Update(modDataTable);
         }
 
         /// <summary>
@@ -279,20 +287,7 @@ select (select count(*) from project) as ProjectCount,
         /// </summary>
         public DataTable GetTerminalModDataTable()
         {
-            var dataTable = new DataTable("Terminal Mods");
-            var dataAdapter = GetTerminalModDataAdapter();
-            dataAdapter.FillSchema(dataTable, SchemaType.Source);
-            dataTable.Columns[0].ColumnMapping = MappingType.Hidden;
-            dataTable.Columns[0].AutoIncrement = true;
-            dataTable.Columns[0].ReadOnly = true;
-            dataTable.Columns[1].AllowDBNull = false;
-            dataTable.Columns[2].AllowDBNull = false;
-            dataTable.Columns[3].AllowDBNull = false;
-            dataTable.Columns[4].AllowDBNull = false;
-
-            dataAdapter.Fill(dataTable);
-
-            return dataTable;
+            return GetModDataTable("Terminal Mods", GetTerminalModDataAdapter());
         }
 
         private SQLiteDataAdapter GetTerminalModDataAdapter()
@@ -305,14 +300,7 @@ select (select count(*) from project) as ProjectCount,
         /// </summary>
         public void UpdateTerminalMods(DataTable terminalModDataTable)
         {
-            SQLiteDataAdapter dataAdapter = GetTerminalModDataAdapter();
-            var cb = new SQLiteCommandBuilder(dataAdapter);
-
-            dataAdapter.InsertCommand = cb.GetInsertCommand();
-            dataAdapter.DeleteCommand = cb.GetDeleteCommand();
-            dataAdapter.UpdateCommand = cb.GetUpdateCommand();
-
-            dataAdapter.Update(terminalModDataTable);
+            UpdateMods(GetTerminalModDataAdapter(), terminalModDataTable);
         }
 
         /// <summary>
