@@ -101,6 +101,8 @@ namespace ProSightPC.Shared.Tests
                 Assert.Equal(new object[] { "results", 1, 1, 2 }, new object[] { repository.Name, repository.ProjectCount, repository.FileCount, repository.ExperimentCount });
                 Assert.True(index.IsCandidateWarehouseInstalled("human"));
                 Assert.True(index.DoesDatabaseExist("yeast"));
+                index.FlushTables("human");
+                Assert.Equal("human", index.GetCandidateWarehouseSummaryByName("human").Name);
                 Assert.False(index.IsCandidateWarehouseInstalled("results"));
                 Assert.Equal(folder.Path, index.GetDataDirectory());
 

@@ -116,11 +116,19 @@ namespace ProSightPC.Shared.Tests
             {
                 CreateWarehouse(folder.Path);
                 string file = folder.File("[sourcefile].puf");
-                SearchTree tree = Tree(
+                PredefinedSearch[] steps =
+                {
                     Step("AM", AbsoluteMass(), Act("run search", "GRAM"), Act("run search", "GRAM"), When(0, "number of hits", "1")),
-                    Step("GRAM", Gram("[search:AM]"), Act("save", file), Act("save", file), When(0, "number of hits", "1")));
-                IHighThroughputNode root = new HTSearchTreeConverter(Provider.Value, null, null, folder.Path, new[] { Mass(Gene1), Mass(Gene3) }, 5).Convert(tree);
+                    Step("GRAM", Gram("[search:AM]"), Act("save", file), Act("save", file), When(0, "number of hits", "1"))
+                };
+                IHighThroughputNode root = new HTSearchTreeConverter(Provider.Value, null, null, folder.Path, new[] { Mass(Gene1), Mass(Gene3) }, 5).Convert(Tree(steps));
                 List<ResultsBasedSearchHTNode> gram = root.GetDescendants().OfType<ResultsBasedSearchHTNode>().ToList();
+                Assert.Equal(2, gram.Count);
+                Assert.Same(gram[0], gram[1]);
+
+                // Listed first, GRAM is converted before AM reaches it, and AM takes that node.
+                gram = new HTSearchTreeConverter(Provider.Value, null, null, folder.Path, new double[0], 5).Convert(Tree(steps[1], steps[0]))
+                    .GetDescendants().OfType<ResultsBasedSearchHTNode>().ToList();
                 Assert.Equal(2, gram.Count);
                 Assert.Same(gram[0], gram[1]);
 

@@ -111,6 +111,7 @@ INSERT INTO other_scores VALUES (1, 'c_score', 0.9);");
                 Assert.Equal(new object[] { 7L }, Column(Report(repository, 2, new[] { 1, 3 }, true, true), "Hit ID"));
                 Assert.Empty(Report(repository, 1, new[] { 2 }, true, true).Rows);
                 Assert.Empty(Report(repository, 1, new int[0], true, true).Rows);
+                Assert.Equal(new object[] { 4L, 2L, 1L, 5L, 7L }, Column(Report(repository, 0, null, false, false), "Hit ID"));
             }
         }
 
@@ -120,6 +121,7 @@ INSERT INTO other_scores VALUES (1, 'c_score', 0.9);");
             Assert.Equal(new[] { "P02768", "Q6GZY4-2", "A0A023" },
                 SQLiteReportGenerator.GetAccessions("Albumin, P02768|no accession|Histone, Q6GZY4-2 | Keratin,A0A023"));
             Assert.Equal(new[] { "R-Q6GZY4" }, SQLiteReportGenerator.GetAccessions("REVERSED,REVERS, >sp|Q6GZY4|decoy"));
+            Assert.Equal(new[] { "R-Q6GZY4-2" }, SQLiteReportGenerator.GetAccessions("decoy REVERSEDQ6GZY4-2"));
             Assert.Empty(SQLiteReportGenerator.GetAccessions("Unknown protein"));
         }
 
@@ -235,11 +237,7 @@ INSERT INTO other_scores VALUES (1, 'c_score', 0.9);");
                     Assert.Equal(new[] { 3L, 4L }, VisibleHits(table));
 
                     // Roots worst first (4, then 3); 1 merged into 3 and 2 into 1, each one column further right.
-                    int hitColumn = table.Columns["Hit ID"].Ordinal;
-                    string[][] rows = File.ReadAllLines(csv).Select(l => l.Substring(1, l.Length - 2).Split(new[] { "\",\"" }, StringSplitOptions.None)).ToArray();
-                    int[] depths = rows.Select(f => f.TakeWhile(c => c == "").Count()).ToArray();
-                    Assert.Equal(new[] { 0, 0, 1, 2 }, depths);
-                    Assert.Equal(new[] { "4", "3", "1", "2" }, rows.Select((f, i) => f[depths[i] + hitColumn]));
+                    Assert.Equal(new[] { "4:0", "3:0", "1:1", "2:2" }, TreeRows(csv, table));
 
                     // A view of one row is left alone and writes no file.
                     string single = folder.File("single.csv");
@@ -257,27 +255,48 @@ INSERT INTO other_scores VALUES (1, 'c_score', 0.9);");
         [Fact]
         public void AHitWithoutAFragmentCountIsHiddenInAMergeOverTwoFiles()
         {
-            // In each file the second hit's fragments are all among the first's; tag hit 5 has no
-            // fragments and no count.
+            // In each file the other hits' fragments are all among the first's; tag hit 5 has no
+            // count.
             var fragments = new Dictionary<long, int[]>
             {
                 { 1, new[] { 1, 2, 3, 4, 5, 6 } },
                 { 2, new[] { 1, 2, 3, 4 } },
-                { 3, new[] { 21, 22, 23, 24, 25, 26 } },
-                { 4, new[] { 21, 22, 23, 24 } }
+                { 3, new[] { 21, 22, 23, 24, 25, 26, 27 } },
+                { 4, new[] { 21, 22, 23, 24 } },
+                { 5, new[] { 1, 2, 3 } }
             };
             string database = CreateRepository(fragments, (hit, k) => 0);
-            try
+            using (var folder = new TempFolder())
             {
-                DataTable table = Report(new object[] { "a.raw", 1L, 6 }, new object[] { "a.raw", 2L, 4 }, new object[] { "a.raw", 5L, DBNull.Value },
-                    new object[] { "b.raw", 3L, 6 }, new object[] { "b.raw", 4L, 4 });
-                new HitMerger(new MySqlPufHomeManager(), database, 5, 10).merge(new DataView(table));
-                Assert.Equal(new[] { 1L, 3L }, VisibleHits(table));
+                try
+                {
+                    DataTable table = Report(new object[] { "a.raw", 1L, 6 }, new object[] { "a.raw", 2L, 4 }, new object[] { "a.raw", 5L, DBNull.Value },
+                        new object[] { "b.raw", 3L, 7 }, new object[] { "b.raw", 4L, 4 });
+                    string csv = folder.File("merge.csv");
+                    new HitMerger(new MySqlPufHomeManager(), database, 5, 10, csv).merge(new DataView(table));
+                    Assert.Equal(new[] { 1L, 3L }, VisibleHits(table));
+
+                    // Hit 5, merged into 1, is not written; hit 1's other child still is, under it.
+                    Assert.Equal(new[] { "1:0", "2:1", "3:0", "4:1" }, TreeRows(csv, table));
+                }
+                finally
+                {
+                    MariaDb.Execute("mysql", "DROP DATABASE " + database + ";");
+                }
             }
-            finally
+        }
+
+        /// <summary>
+        /// Each row of a merge tree file as "hit:depth", the depth being its leading blank cells.
+        /// </summary>
+        private static IEnumerable<string> TreeRows(string csv, DataTable table)
+        {
+            int hitColumn = table.Columns["Hit ID"].Ordinal;
+            return File.ReadAllLines(csv).Select(l => l.Substring(1, l.Length - 2).Split(new[] { "\",\"" }, StringSplitOptions.None)).Select(f =>
             {
-                MariaDb.Execute("mysql", "DROP DATABASE " + database + ";");
-            }
+                int depth = f.TakeWhile(c => c == "").Count();
+                return f[depth + hitColumn] + ":" + depth;
+            });
         }
     }
 }

@@ -124,6 +124,22 @@ namespace ProSightPC.Shared.Tests
         }
 
         [Fact]
+        public void GeneRestrictedBiomarkerSearchGoesBackToPufWithItsIntactTolerance()
+        {
+            MariaDb.EnsureDbIndex();
+            var legacy = new libPUF.GRBMSearchParameters
+            {
+                IntactTolerance = new libPUF.Tolerance(15, libPUF.MassUnit.ppm),
+                FragmentTolerance = new libPUF.Tolerance(10, libPUF.MassUnit.ppm),
+                HitCriteria = new libPUF.HitCriteria(3, 5),
+            };
+            libPUF.Search search = legacy.GetSearchParameters(NewProvider(), 5).GetSearch(new SearchTarget { Name = "Test", CustomText = "test" }, null,
+                new List<FragmentCoverage>(), new Target(), NewProvider(), new[] { 1 });
+            libPUF.Tolerance tolerance = ((libPUF.GRBMSearchParameters)search.getSearchParameters()).IntactTolerance;
+            Assert.Equal(new object[] { 15.0, libPUF.MassUnit.ppm }, new object[] { tolerance.Value, tolerance.Unit });
+        }
+
+        [Fact]
         public void ResetCoverageHitsKeepsHitsOnTheGoodSideOfTheBoundEdgesIncluded()
         {
             // Each hit's p score is a tenth and its C score ten times its E value.

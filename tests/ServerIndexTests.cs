@@ -59,6 +59,8 @@ namespace ProSightPC.Shared.Tests
                     Assert.True(File.Exists(Path.Combine(unzipped, name, "protein_form.MYD")));
 
                     _index.ImportCandidateWarehouse(Path.Combine(unzipped, name + ".xml"), Path.Combine(unzipped, name), copy);
+                    // Imported again under the same name, it still has one set of PTM links.
+                    _index.ImportCandidateWarehouse(Path.Combine(unzipped, name + ".xml"), Path.Combine(unzipped, name), copy);
                 }
                 _index.FlushTables(copy);
                 Assert.Equal("MAC(37)DE", MariaDb.Scalar(copy, "SELECT seq FROM protein_form WHERE fid = 1"));
@@ -124,6 +126,16 @@ namespace ProSightPC.Shared.Tests
                 terminalMods.Rows.Cast<DataRow>().Single(r => (string)r["Name"] == "Test terminal")["Average Mass"] = 4.5;
                 _index.UpdateTerminalMods(terminalMods);
                 Assert.Equal("C 3.5 4.5", Index("SELECT CONCAT_WS(' ', terminus, monoMass, avMass) FROM terminal_mod_info WHERE mod_name = 'Test terminal'"));
+
+                // Each use gives its connection back to the pool, so no more stay open on the server.
+                const string connections = "SELECT VARIABLE_VALUE FROM information_schema.GLOBAL_STATUS WHERE VARIABLE_NAME = 'THREADS_CONNECTED'";
+                int connected = Convert.ToInt32(Index(connections));
+                for (int i = 0; i < 5; i++)
+                {
+                    _index.UpdateFixedMods(_index.GetFixedModDataTable());
+                    _index.UpdateTerminalMods(_index.GetTerminalModDataTable());
+                }
+                Assert.InRange(Convert.ToInt32(Index(connections)), 0, connected);
             }
             finally
             {

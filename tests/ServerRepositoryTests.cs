@@ -103,6 +103,13 @@ namespace ProSightPC.Shared.Tests
             Assert.Throws<DatabaseException>(() => _manager.AddExperiment(name, 1, file, failing));
             Assert.Equal(rows, RowCounts(name));
             Assert.Equal(Xml(replacement), Xml(_manager.GetExperiment(name, file, 4)));
+
+            // Masses and intensities are stored whole under a culture with a decimal comma.
+            TestData.InGermanCulture(() =>
+            {
+                _manager.AddExperiment(name, 1, file, replacement);
+                Assert.Equal(Xml(replacement), Xml(_manager.GetExperiment(name, file, 4)));
+            });
         }
 
         [Fact]

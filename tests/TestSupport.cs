@@ -69,6 +69,23 @@ namespace ProSightPC.Shared.Tests
         }
 
         /// <summary>
+        /// Runs the action with the thread's culture set to German, which writes a decimal comma.
+        /// </summary>
+        public static void InGermanCulture(Action action)
+        {
+            System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        /// <summary>
         /// Runs the statements on the file, with the values as parameters @p0, @p1, ...
         /// </summary>
         public static void Execute(string file, string sql, params object[] values)

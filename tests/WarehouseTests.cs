@@ -142,6 +142,8 @@ namespace ProSightPC.Shared.Tests
                 var masses = new[] { 1114.042928, 1020 };
                 var tolerance = Tolerance.Create(0.01, MassUnit.Daltons);
                 Assert.Equal(new[] { 1, 3 }, Ids(new SQLiteCandidateProteoformProvider(file, info, false, false, masses, MassType.Monoisotopic, tolerance, new[] { carbamidomethyl }, null)));
+                TestData.InGermanCulture(() => Assert.Equal(new[] { 1, 3 },
+                    Ids(new SQLiteCandidateProteoformProvider(file, info, false, false, masses, MassType.Monoisotopic, tolerance, new[] { carbamidomethyl }, null))));
                 Assert.Equal(new[] { 3 }, Ids(new SQLiteCandidateProteoformProvider(file, info, false, false, masses, MassType.Monoisotopic, tolerance, null, null)));
             }
         }

@@ -181,11 +181,11 @@ namespace RepositoryReports
                 KeyValuePair<long, int> id_depth = stack.Pop();
                 long hitID = id_depth.Key;
                 int depth = id_depth.Value;
-                // A hit with no fragments stops the walk for the whole current root, so anything
-                // still on the stack is not written.
+                // A hit with no fragments is not written, nor are the hits merged under it; the
+                // walk goes on with the rest of the stack.
                 if ((this.hitInfo[hitID])["Number of Matching Fragments"] == System.DBNull.Value || Convert.ToInt32((this.hitInfo[hitID])["Number of Matching Fragments"]) <= 0)
                 {
-                    return;
+                    continue;
                 }
                 OutHitInfo(writer, this.hitInfo[hitID], depth);
                 foreach (SEdge<long> edge in this.mergeTree.OutEdges(hitID))

@@ -262,6 +262,7 @@ namespace ProSightPC.Shared
             if (dbId != 0)
             {
                ExecuteNonQuery("DELETE FROM db_info WHERE id = " + dbId, connection);
+               ExecuteNonQuery("DELETE FROM db_by_ptm WHERE DB_ID = ?id", connection, null, new Dictionary<string, object> { { "?id", dbId } });
             }
 
             IList<string> columnNames = new List<string>();
@@ -414,7 +415,10 @@ avgMass AS 'Average Mass',
 simple_desc AS Description
 
 FROM fixed_mod_info";
-         return new MySqlDataAdapter(sql, GetOpenMySqlConnection(_dbIndexName));
+         var connection = GetOpenMySqlConnection(_dbIndexName);
+         // Closed again, so each fill or update opens it and closes it when done.
+         connection.Close();
+         return new MySqlDataAdapter(sql, connection);
       }
 
       public void UpdateFixedMods(DataTable fixedModDataTable)
@@ -455,7 +459,10 @@ terminus AS Terminus,
 monoMass AS 'Monoisotopic Mass',
 avMass AS 'Average Mass'
 FROM terminal_mod_info";
-         return new MySqlDataAdapter(sql, GetOpenMySqlConnection(_dbIndexName));
+         var connection = GetOpenMySqlConnection(_dbIndexName);
+         // Closed again, so each fill or update opens it and closes it when done.
+         connection.Close();
+         return new MySqlDataAdapter(sql, connection);
       }
 
       public void UpdateTerminalMods(DataTable terminalModDataTable)

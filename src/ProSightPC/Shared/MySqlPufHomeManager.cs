@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -614,6 +615,7 @@ namespace ProSightPC.Shared
                 cnt++;
                 parameters.Add(string.Format("@title{0}", cnt), projectName);
             }
+            if (cnt == 0) return;
             var sql = string.Format("INSERT INTO project (title) VALUES {0}", string.Join(", ", parameters.Keys.Select(p => "(" + p + ")")));
             ExecuteNonQuery(pufhome, sql, null, parameters);
         }
@@ -682,7 +684,7 @@ namespace ProSightPC.Shared
                 string sql = @"INSERT INTO observed_ions (ph_ms_ms_experiment_id, observed_ions_hierarchy, type, ion_id, mz_monoisotopic, mz_average, mass_monoisotopic, mass_average, intensity) VALUES";
                 foreach (MassNode mn in instrumentData.Intacts)
                 {
-                    sql += " (" + phExpId + ", '" + obsIonHier + "', '" + "MS1" + "', '" + mn.ID + "', '" + mn.MonoisotopicMZ + "', '" + mn.AverageMZ + "', '" + mn.MonoisotopicMass + "', '" + mn.AverageMass + "', '" + mn.Intensity + "'),";
+                    sql += string.Format(CultureInfo.InvariantCulture, " ({0}, '{1}', 'MS1', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}'),", phExpId, obsIonHier, mn.ID, mn.MonoisotopicMZ, mn.AverageMZ, mn.MonoisotopicMass, mn.AverageMass, mn.Intensity);
                 }
                 sql = sql.TrimEnd(',');
                 ExecuteNonQuery(sql, mySqlConnection, mySqlTransaction, null);
@@ -692,7 +694,7 @@ namespace ProSightPC.Shared
                 string sql = @"INSERT INTO observed_ions (ph_ms_ms_experiment_id, observed_ions_hierarchy, type, ion_id, mz_monoisotopic, mz_average, mass_monoisotopic, mass_average, intensity) VALUES";
                 foreach (MassNode mn in instrumentData.Fragments)
                 {
-                    sql += " (" + phExpId + ", '" + obsIonHier + "', '" + "MZ2" + "', '" + mn.ID + "', '" + mn.MonoisotopicMZ + "', '" + mn.AverageMZ + "', '" + mn.MonoisotopicMass + "', '" + mn.AverageMass + "', '" + mn.Intensity + "'),";
+                    sql += string.Format(CultureInfo.InvariantCulture, " ({0}, '{1}', 'MZ2', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}'),", phExpId, obsIonHier, mn.ID, mn.MonoisotopicMZ, mn.AverageMZ, mn.MonoisotopicMass, mn.AverageMass, mn.Intensity);
                 }
                 sql = sql.TrimEnd(',');
                 ExecuteNonQuery(sql, mySqlConnection, mySqlTransaction, null);

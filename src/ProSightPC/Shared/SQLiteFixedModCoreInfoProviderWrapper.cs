@@ -238,8 +238,9 @@ where t.Description = @description and m.ModificationSetId = 'RESID';";
 inner join ModificationType t on t.id = m.ModificationTypeId
 where m.id = @resid and m.ModificationSetId = 'RESID';",coreConnection);
                 command.Parameters.AddWithValue("@resid", residId);
-                // The reader is not disposed explicitly. Closing the connection below releases it.
-                SQLiteDataReader reader = command.ExecuteReader();
+                // The command and its reader are disposed before the connection is closed below.
+                using (command)
+                using (SQLiteDataReader reader = command.ExecuteReader())
                 while (reader.Read())
                 {
                     // These casts throw if description or color is NULL in the database.

@@ -67,7 +67,7 @@ namespace ProSightPC.Shared
 
         public void FlushTables(string databaseName)
         {
-            const string query = "flush tables";
+            const string query = "PRAGMA wal_checkpoint";
             ExecuteNonQuery(databaseName + WarehouseExtension, query);
         }
 
@@ -129,7 +129,7 @@ namespace ProSightPC.Shared
 
         public CandidateWarehouseSummary GetCandidateWarehouseSummaryByName(string candidateWarehouseName)
         {
-            const string query = "";
+            const string query = "SELECT key, value FROM db_metadata";
             DataRow metaData = GetDataTableFromQuery(candidateWarehouseName + WarehouseExtension, query).Rows[0];
 
             return new CandidateWarehouseSummary(candidateWarehouseName, candidateWarehouseName, candidateWarehouseName, candidateWarehouseName, candidateWarehouseName, 0, 0, 0, DateTime.Now);
@@ -254,9 +254,11 @@ select (select count(*) from project) as ProjectCount,
 
         private SQLiteDataAdapter GetFixedModDataAdapter()
         {
-            // The connection is opened here and handed to the adapter, and it is never disposed in
-            // this class.
-            return new SQLiteDataAdapter("SELECT id AS ID, pretty_name AS Name, amino_acid AS 'Amino Acid', monoMass AS 'Monoisotopic Mass', avgMass AS 'Average Mass', simple_desc AS 'Xml Tag' FROM fixed_mod_info", GetOpenCoreConnection());
+            // The connection is opened here and closed again before it is handed to the adapter,
+            // so each fill or update opens it and closes it when done.
+            SQLiteConnection connection = GetOpenCoreConnection();
+            connection.Close();
+            return new SQLiteDataAdapter("SELECT id AS ID, pretty_name AS Name, amino_acid AS 'Amino Acid', monoMass AS 'Monoisotopic Mass', avgMass AS 'Average Mass', simple_desc AS 'Xml Tag' FROM fixed_mod_info", connection);
         }
 
 
@@ -292,7 +294,9 @@ select (select count(*) from project) as ProjectCount,
 
         private SQLiteDataAdapter GetTerminalModDataAdapter()
         {
-            return new SQLiteDataAdapter("SELECT id AS ID, mod_name AS Name, terminus AS Terminus, monoMass AS 'Monoisotopic Mass', avMass AS 'Average Mass' FROM terminal_mod_info", GetOpenCoreConnection());
+            SQLiteConnection connection = GetOpenCoreConnection();
+            connection.Close();
+            return new SQLiteDataAdapter("SELECT id AS ID, mod_name AS Name, terminus AS Terminus, monoMass AS 'Monoisotopic Mass', avMass AS 'Average Mass' FROM terminal_mod_info", connection);
         }
 
         /// <summary>

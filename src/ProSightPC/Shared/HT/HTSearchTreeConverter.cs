@@ -64,7 +64,7 @@ namespace ProSightPC.Shared.HT
             while (predefinedSearches.Any())
             {
                 KeyValuePair<string, PredefinedSearch> kvp = predefinedSearches.First();
-                root = this.Convert(kvp.Value, predefinedSearches, nodes);
+                root = nodes[kvp.Key] = this.Convert(kvp.Value, predefinedSearches, nodes);
             }
 
             PufFilter puf = searchTree.PufFilter;
@@ -274,7 +274,8 @@ namespace ProSightPC.Shared.HT
                         return nodes[action.Destination];
                     }
 
-                    // Throws if the destination was already removed but has no entry in nodes.
+                    // Throws if the destination is not in the tree, or is still being converted
+                    // (a search that reaches itself): it was removed but has no entry in nodes yet.
                     return nodes[action.Destination] = this.Convert(predefinedSearches[action.Destination], predefinedSearches, nodes);
                 case "save":
                     return new WritePufHTNode(action.Destination, null, _mySqlStandardInformationProvider);

@@ -117,7 +117,7 @@ namespace ProSightPC.Shared.HT
 
                 // The ORDER BY keeps all rows of one results id next to each other, which the
                 // grouping loop below relies on; with neither filter set projectCriterion is empty
-                // and the WHERE clause ends in a bare AND.
+                // and its AND is left out.
                 command.CommandText = @"SELECT DISTINCT
                   project.ph_project_id,
                   project.title,
@@ -167,7 +167,7 @@ namespace ProSightPC.Shared.HT
                AND analysis.ph_analysis_id = results.ph_analysis_id
                AND (observed_ions.type = ""MS1"" OR observed_ions.type = ""MZ1"")
                AND results.intact_id = observed_ions.ion_id
-               AND " + projectCriterion + @"
+               " + (projectCriterion == "" ? "" : "AND " + projectCriterion) + @"
                AND hit.ph_results_id = results.ph_results_id
           ORDER BY
                    file.ph_file_id ASC,
@@ -286,8 +286,8 @@ namespace ProSightPC.Shared.HT
             // reversed patterns and a match is prefixed "R-".
             if (accessions.Count == 0)
             {
-                const string reverseStrings = @"REVERSED,REVERS, >.{2}\|";
-                const string accessionPattern = @"((?:[A-NR-Z][0-9][A-Z][A-Z0-9]{2}[0-9])|(?:[O-Q][0-9][A-Z0-9]{3}[0-9])(?:-\\d*)?)";
+                const string reverseStrings = @"(?:REVERSED|REVERS|>.{2}\|)";
+                const string accessionPattern = @"((?:[A-NR-Z][0-9][A-Z][A-Z0-9]{2}[0-9])|(?:[O-Q][0-9][A-Z0-9]{3}[0-9])(?:-\d*)?)";
                 // special case should look like: >sp|REVERSED_Q6GZY4|
 
                 const string pattern = reverseStrings + accessionPattern;

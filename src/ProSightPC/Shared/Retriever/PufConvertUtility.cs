@@ -668,7 +668,7 @@ namespace ProSightPC.Shared.Retriever
             {
                 var parameters = new libPUF.GRBMSearchParameters
                 {
-                    IntactTolerance = searchParameters.PrecursorWindowTolerance.Convert(),
+                    IntactTolerance = searchParameters.BiomarkerTolerance.Convert(),
                     FragmentTolerance = searchParameters.FragmentTolerance.Convert(),
                     DeltaM = searchParameters.DeltaM,
                     HitCriteria = new libPUF.HitCriteria(searchParameters.MinimumMatchingFragments,

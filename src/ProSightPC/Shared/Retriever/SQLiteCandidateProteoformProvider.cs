@@ -169,12 +169,12 @@ namespace ProSightPC.Shared.Retriever
                             // the modification's target symbol, times the modification's mass of
                             // the chosen type. The shift is computed per row in SQL, so it differs
                             // between forms.
-                            sb.Append($" - (PF.{fixedMod.Target.Symbol} * {(_precursorMassType == MassType.Monoisotopic ? fixedMod.MonoisotopicMass : fixedMod.AverageMass)})");
+                            sb.Append(FormattableString.Invariant($" - (PF.{fixedMod.Target.Symbol} * {(_precursorMassType == MassType.Monoisotopic ? fixedMod.MonoisotopicMass : fixedMod.AverageMass)})"));
                         }
                         fixedModTerms = sb.ToString();
                     }
                     massBits.Add(
-                        $"({(_precursorMassType == MassType.Monoisotopic ? "monoMass" : "avMass")} >= {massRange.Min}{fixedModTerms} AND {(_precursorMassType == MassType.Monoisotopic ? "monoMass" : "avMass")} <= {massRange.Max}{fixedModTerms})"
+                        FormattableString.Invariant($"({(_precursorMassType == MassType.Monoisotopic ? "monoMass" : "avMass")} >= {massRange.Min}{fixedModTerms} AND {(_precursorMassType == MassType.Monoisotopic ? "monoMass" : "avMass")} <= {massRange.Max}{fixedModTerms})")
                         );
                 }
 
@@ -279,7 +279,7 @@ namespace ProSightPC.Shared.Retriever
             {
                 command.CommandTimeout = 0; // infinite timeout
                 conn.Open();
-                var searchCount = Convert.ToInt32(command.ExecuteScalar());
+                var searchCount = Utility.GetSafe(command.ExecuteScalar(), 0);
                 conn.Close();
                 return searchCount;
             }
@@ -301,7 +301,7 @@ inner join gene g on g.ProteinSequenceid = s.id;";
                 {
                     command.CommandTimeout = 0;
 
-                    IDataReader reader = command.ExecuteReader();
+                    using (IDataReader reader = command.ExecuteReader())
                     while (reader.Read())
                     {
                         genes.Add(new GeneSequenceInformation()
