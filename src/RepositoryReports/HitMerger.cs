@@ -110,12 +110,12 @@ namespace RepositoryReports
 
 
             List<int> rowsToShow = new List<int>();
-            int tempFileCount = 0;
+            int fileCount = 0;
             foreach (Dictionary<long, int> hits in SeparateByFile(dv))
             {
                 // Counts groups so the cross-file pass below runs only when more than one file was
                 // seen.
-                tempFileCount++; //we know there is more than one file's worth of hits if we go through this loop again (since we make it all the way through the SeparateByFile enumerator first time)
+                fileCount++; //we know there is more than one file's worth of hits if we go through this loop again (since we make it all the way through the SeparateByFile enumerator first time)
                 // A group of zero or one scoring hit has nothing to merge with; its hit is kept as
                 // is.
                 if (hits.Count <= 1)
@@ -158,7 +158,7 @@ namespace RepositoryReports
             hideNonRepHits(dv, rowsToShow);
             rowsToShow.Clear();
 
-            if (tempFileCount > 1)
+            if (fileCount > 1)
             {
                 // Takes every row still in the view, including hits without fragments; hits hidden
                 // above stay in the view, so the second pass runs over them too.
@@ -213,9 +213,9 @@ namespace RepositoryReports
                 // never marked as kept.
                 if (drv["Number of Matching Fragments"] != DBNull.Value && Convert.ToInt32(drv["Number of Matching Fragments"]) > 0)
                 {
-                    long tempID = Convert.ToInt64(drv["Hit ID"]);
+                    long hitId = Convert.ToInt64(drv["Hit ID"]);
                     // A duplicate Hit ID keeps only its last row.
-                    hits[tempID] = i;
+                    hits[hitId] = i;
                 }
             }
             yield return hits;

@@ -25,13 +25,13 @@ namespace RepositoryReports
         {
             // Positive means the source is better; ties on total fall to the ppm value without an
             // absolute value.
-            int modCount = sourceTotal.CompareTo(targetTotal);
-            if (modCount != 0)
+            int comparison = sourceTotal.CompareTo(targetTotal);
+            if (comparison != 0)
             {
-                return modCount;
+                return comparison;
             }
-            modCount = Convert.ToInt32(dv[sourceIndex]["Mass Diff ppm"]).CompareTo(Convert.ToInt32(dv[targetIndex]["Mass Diff ppm"]));
-            return modCount;
+            comparison = Convert.ToInt32(dv[sourceIndex]["Mass Diff ppm"]).CompareTo(Convert.ToInt32(dv[targetIndex]["Mass Diff ppm"]));
+            return comparison;
         }
 
         public int Compare(KeyValuePair<long, DataRow> x, KeyValuePair<long, DataRow> y)
@@ -39,10 +39,10 @@ namespace RepositoryReports
             int msnF1 = x.Value["Number of Matching Fragments"] == System.DBNull.Value ? 0 : Convert.ToInt32(x.Value["Number of Matching Fragments"]);
             int msnF2 = y.Value["Number of Matching Fragments"] == System.DBNull.Value ? 0 : Convert.ToInt32(y.Value["Number of Matching Fragments"]);
             // More matching fragments counts as better.
-            int modCount = msnF1.CompareTo(msnF2);
-            if (modCount != 0)
+            int comparison = msnF1.CompareTo(msnF2);
+            if (comparison != 0)
             {
-                return modCount;
+                return comparison;
             }
             // Arguments are swapped so a smaller absolute ppm error counts as better; for example
             // |−2| beats |5|.

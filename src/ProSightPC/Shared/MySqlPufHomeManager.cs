@@ -761,18 +761,18 @@ namespace ProSightPC.Shared
             }
             if (searchParameters is ISpFragment)
             {
-                var sF = searchParameters as ISpFragment;
-                parameters.Add("delta_m", sF.DeltaM);
-                parameters.Add("fragment_mass_type", (sF.FragmentMassType == MassType.Monoisotopic ? "monoisotopic" : "average"));
-                var tol = sF.FragmentTolerance;
+                var fragmentParameters = searchParameters as ISpFragment;
+                parameters.Add("delta_m", fragmentParameters.DeltaM);
+                parameters.Add("fragment_mass_type", (fragmentParameters.FragmentMassType == MassType.Monoisotopic ? "monoisotopic" : "average"));
+                var tol = fragmentParameters.FragmentTolerance;
                 parameters.Add("fragment_tolerance", tol.Value);
                 parameters.Add("fragment_tolerance_unit", (tol.Unit == MassUnit.Da ? "Da" : "ppm"));
             }
             if (searchParameters is ISpMultiplexing)
             {
-                var sF = searchParameters as ISpMultiplexing;
-                parameters.Add("multiplexing", sF.Multiplexing);
-                parameters.Add("iTraq", sF.ITraq);
+                var multiplexingParameters = searchParameters as ISpMultiplexing;
+                parameters.Add("multiplexing", multiplexingParameters.Multiplexing);
+                parameters.Add("iTraq", multiplexingParameters.ITraq);
             }
             if (searchParameters is ISpDisulfide)
             {
@@ -820,10 +820,10 @@ namespace ProSightPC.Shared
             }
             if (searchParameters is SequenceTagSearchParameters)
             {
-                SequenceTagSearchParameters sqSP = (SequenceTagSearchParameters)searchParameters;
-                parameters.Add("compiler_tolerance", sqSP.CompilerTolerance);
-                parameters.Add("minimum_tag_score", sqSP.MinimumTagScore);
-                parameters.Add("minimum_tag_size", sqSP.MinimumTagSize);
+                SequenceTagSearchParameters sequenceTagParameters = (SequenceTagSearchParameters)searchParameters;
+                parameters.Add("compiler_tolerance", sequenceTagParameters.CompilerTolerance);
+                parameters.Add("minimum_tag_score", sequenceTagParameters.MinimumTagScore);
+                parameters.Add("minimum_tag_size", sequenceTagParameters.MinimumTagSize);
             }
             IDictionary<string, object> listParameters = new Dictionary<string, object>();
             var paramValues = string.Join(", ", parameters.Select((k, index) =>
@@ -838,7 +838,7 @@ namespace ProSightPC.Shared
             sql = @"INSERT INTO modification_list (ph_analysis_id, list_type, tag, value) VALUES";
             parameters = new Dictionary<string, object>();
             bool hasInsert = false;
-            int i2 = 0;
+            int modificationIndex = 0;
             if (searchParameters is ISpPtmList)
             {
                 PTMList ptmList = ((ISpPtmList)searchParameters).PTMList;
@@ -847,12 +847,12 @@ namespace ProSightPC.Shared
                     foreach (DictionaryEntry de in (ModificationList)ptmList)
                     {
                         hasInsert = true;
-                        sql += " (?ph_analysis_id" + i2 + ", ?list_type" + i2 + ", ?tag" + i2 + ", ?value" + i2 + "),";
-                        parameters.Add("?ph_analysis_id" + i2, phAnalysisId);
-                        parameters.Add("?list_type" + i2, "ptm");
-                        parameters.Add("?tag" + i2, de.Key);
-                        parameters.Add("?value" + i2, de.Value);
-                        i2++;
+                        sql += " (?ph_analysis_id" + modificationIndex + ", ?list_type" + modificationIndex + ", ?tag" + modificationIndex + ", ?value" + modificationIndex + "),";
+                        parameters.Add("?ph_analysis_id" + modificationIndex, phAnalysisId);
+                        parameters.Add("?list_type" + modificationIndex, "ptm");
+                        parameters.Add("?tag" + modificationIndex, de.Key);
+                        parameters.Add("?value" + modificationIndex, de.Value);
+                        modificationIndex++;
                     }
                 }
             }
@@ -861,12 +861,12 @@ namespace ProSightPC.Shared
                 foreach (DictionaryEntry de in (ModificationList)searchParameters.FixedModificationList)
                 {
                     hasInsert = true;
-                    sql += " (?ph_analysis_id" + i2 + ", ?list_type" + i2 + ", ?tag" + i2 + ", ?value" + i2 + "),";
-                    parameters.Add("?ph_analysis_id" + i2, phAnalysisId);
-                    parameters.Add("?list_type" + i2, "fml");
-                    parameters.Add("?tag" + i2, de.Key);
-                    parameters.Add("?value" + i2, de.Value);
-                    i2++;
+                    sql += " (?ph_analysis_id" + modificationIndex + ", ?list_type" + modificationIndex + ", ?tag" + modificationIndex + ", ?value" + modificationIndex + "),";
+                    parameters.Add("?ph_analysis_id" + modificationIndex, phAnalysisId);
+                    parameters.Add("?list_type" + modificationIndex, "fml");
+                    parameters.Add("?tag" + modificationIndex, de.Key);
+                    parameters.Add("?value" + modificationIndex, de.Value);
+                    modificationIndex++;
                 }
             }
             if (searchParameters is ISpDatabase)
@@ -877,12 +877,12 @@ namespace ProSightPC.Shared
                     foreach (DictionaryEntry de in (ModificationList)tmlList)
                     {
                         hasInsert = true;
-                        sql += " (?ph_analysis_id" + i2 + ", ?list_type" + i2 + ", ?tag" + i2 + ", ?value" + i2 + "),";
-                        parameters.Add("?ph_analysis_id" + i2, phAnalysisId);
-                        parameters.Add("?list_type" + i2, "tml");
-                        parameters.Add("?tag" + i2, de.Key);
-                        parameters.Add("?value" + i2, de.Value);
-                        i2++;
+                        sql += " (?ph_analysis_id" + modificationIndex + ", ?list_type" + modificationIndex + ", ?tag" + modificationIndex + ", ?value" + modificationIndex + "),";
+                        parameters.Add("?ph_analysis_id" + modificationIndex, phAnalysisId);
+                        parameters.Add("?list_type" + modificationIndex, "tml");
+                        parameters.Add("?tag" + modificationIndex, de.Key);
+                        parameters.Add("?value" + modificationIndex, de.Value);
+                        modificationIndex++;
                     }
                 }
             }

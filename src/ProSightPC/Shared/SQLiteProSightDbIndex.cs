@@ -28,7 +28,7 @@ namespace ProSightPC.Shared
         /// Names are returned without their extension. Each operation adds WarehouseExtension back
         /// when it opens the file.
         /// </summary>
-        private IEnumerable<string> GetAlCandidateWarehouses()
+        private IEnumerable<string> GetAllCandidateWarehouses()
         {
             foreach (string file in Directory.EnumerateFiles(DatabasesLocation, "*" + WarehouseExtension))
             {
@@ -52,7 +52,7 @@ namespace ProSightPC.Shared
         /// </summary>
         public bool IsCandidateWarehouseInstalled(string candidateWarehouseName)
         {
-            List<string> candidateWarehouses = GetAlCandidateWarehouses().ToList();
+            List<string> candidateWarehouses = GetAllCandidateWarehouses().ToList();
             foreach (string candidate in candidateWarehouses)
             {
                 if (candidateWarehouseName == candidate) return true;
@@ -79,7 +79,7 @@ namespace ProSightPC.Shared
         {
             const string query = "SELECT key, value FROM db_metadata";
 
-            foreach (string candidateWarehouse in GetAlCandidateWarehouses())
+            foreach (string candidateWarehouse in GetAllCandidateWarehouses())
             {
                 string dbName = "";
                 string description = "";

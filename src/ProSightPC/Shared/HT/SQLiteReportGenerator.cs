@@ -332,26 +332,26 @@ namespace ProSightPC.Shared.HT
         public String getPTM(String seq, IDictionary<string, string> resids)
         {
             String ptms = "";
-            Regex foo1 = new Regex(@"\(.*?\)");
-            Regex foo2 = new Regex(@"\[.*?\]");
-            List<String> list1 = new List<string>();
-            for (Match myMatch = foo1.Match(seq); myMatch.Success; myMatch = myMatch.NextMatch())
+            Regex residPattern = new Regex(@"\(.*?\)");
+            Regex customPattern = new Regex(@"\[.*?\]");
+            List<String> residTokens = new List<string>();
+            for (Match myMatch = residPattern.Match(seq); myMatch.Success; myMatch = myMatch.NextMatch())
             {
-                list1.Add(myMatch.ToString());
+                residTokens.Add(myMatch.ToString());
             }
 
-            List<String> list2 = new List<string>();
-            for (Match myMatch = foo2.Match(seq); myMatch.Success; myMatch = myMatch.NextMatch())
+            List<String> customTokens = new List<string>();
+            for (Match myMatch = customPattern.Match(seq); myMatch.Success; myMatch = myMatch.NextMatch())
             {
-                list2.Add(myMatch.ToString());
+                customTokens.Add(myMatch.ToString());
             }
 
-            foreach (String s in list1)
+            foreach (String s in residTokens)
             {
                 ptms += resids[s] + " " + s + ", ";
             }
 
-            foreach (String s in list2)
+            foreach (String s in customTokens)
             {
                 ptms += s + ", ";
             }
@@ -361,8 +361,8 @@ namespace ProSightPC.Shared.HT
                 ptms = ptms.Substring(0, ptms.Length - 2);
             }
 
-            list1.Clear();
-            list2.Clear();
+            residTokens.Clear();
+            customTokens.Clear();
 
             return ptms;
         }
@@ -623,10 +623,10 @@ namespace ProSightPC.Shared.HT
             string s1Stripped = Regex.Replace(s1, @"\(\d*", "(");
             string s2Stripped = Regex.Replace(s2, @"\(\d*", "(");
 
-            return CompareNew(s1Stripped, s2Stripped);
+            return ComparePositions(s1Stripped, s2Stripped);
         }
 
-        private int CompareNew(string s1, string s2)
+        private int ComparePositions(string s1, string s2)
         {
             //Compare the indices of the open parens.
             int s1OpenParenIndex = s1.IndexOf('(');
@@ -664,7 +664,7 @@ namespace ProSightPC.Shared.HT
             }
 
             //They're at the same index. 
-            return CompareNew(s1.Substring(s1OpenParenIndex + 1), s2.Substring(s2OpenParenIndex + 1));
+            return ComparePositions(s1.Substring(s1OpenParenIndex + 1), s2.Substring(s2OpenParenIndex + 1));
         }
     }
 }

@@ -457,15 +457,15 @@ namespace ProSightPC.Shared.Retriever
 
             if (modifications != null)
             {
-                var allreadyAdded = new HashSet<string>();
+                var alreadyAdded = new HashSet<string>();
 
                 foreach (var modification in modifications)
                 {
                     var info = mySqlStandardInformationProvider.GetInternalNameDescriptionFromModification(modification);
-                    if (!allreadyAdded.Contains(info.Item1))
+                    if (!alreadyAdded.Contains(info.Item1))
                     {
                         result.Add(info.Item1, info.Item2);
-                        allreadyAdded.Add(info.Item1);
+                        alreadyAdded.Add(info.Item1);
                     }
                 }
             }
@@ -545,20 +545,20 @@ namespace ProSightPC.Shared.Retriever
             };
 
             var instrument = new libPUF.InstrumentData();
-            libPUF.FragmentationMethod fragmenationMethod;
+            libPUF.FragmentationMethod fragmentationMethod;
             // Single() requires exactly one MS2 spectrum. If the method name fails to parse, the
             // enum default is used and the ion pair falls to "BY".
-            Enum.TryParse<libPUF.FragmentationMethod>(target.GetSpectraByLevel(2).Single().FragmentationMethodId, out fragmenationMethod);
-            instrument.FragmentationMethod = fragmenationMethod;
-            if (fragmenationMethod == libPUF.FragmentationMethod.CZ || fragmenationMethod == libPUF.FragmentationMethod.ECD)
+            Enum.TryParse<libPUF.FragmentationMethod>(target.GetSpectraByLevel(2).Single().FragmentationMethodId, out fragmentationMethod);
+            instrument.FragmentationMethod = fragmentationMethod;
+            if (fragmentationMethod == libPUF.FragmentationMethod.CZ || fragmentationMethod == libPUF.FragmentationMethod.ECD)
             {
                 instrument.IonPair = new libPUF.IonPair("CZ");
             }
-            else if (fragmenationMethod == libPUF.FragmentationMethod.ETD2)
+            else if (fragmentationMethod == libPUF.FragmentationMethod.ETD2)
             {
                 instrument.IonPair = new libPUF.IonPair("BCYZ");
             }
-            else if (fragmenationMethod == libPUF.FragmentationMethod.CID2)
+            else if (fragmentationMethod == libPUF.FragmentationMethod.CID2)
             {
                 instrument.IonPair = new libPUF.IonPair("ABCXYZ");
             }
