@@ -182,8 +182,8 @@ namespace RepositoryReports
                 long hit2 = edge.Target;
                 // Each edge end has an entry here because the ion hit lists come from the same
                 // hits dictionary; an ID not in it would throw.
-                int row1 = (int)this.hitMapping[edge.Source];
-                int row2 = (int)this.hitMapping[edge.Target];
+                int row1 = this.hitMapping[edge.Source];
+                int row2 = this.hitMapping[edge.Target];
                 int ms2_1 = (dv[row1]["Number of Matching Fragments"] == System.DBNull.Value ? 0 : Convert.ToInt32(dv[row1]["Number of Matching Fragments"]));
                 int ms2_2 = (dv[row2]["Number of Matching Fragments"] == System.DBNull.Value ? 0 : Convert.ToInt32(dv[row2]["Number of Matching Fragments"]));
                 // Merge when the smaller fragment count minus shared ions is below ionDiff; for

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -78,7 +77,7 @@ namespace ProSightPC.Shared
          var sql = "SELECT * FROM db_info";
          foreach (DataRow row in GetDataTableFromQuery(_dbIndexName, sql).Rows)
          {
-            var downloadInfo = new CandidateWarehouseSummary(
+            yield return new CandidateWarehouseSummary(
                row["db_name"].ToString(),
                row["description"].ToString(),
                row["organism"].ToString(),
@@ -89,7 +88,6 @@ namespace ProSightPC.Shared
                Convert.ToDouble(row["size"]),
                Convert.ToDateTime(row["last_update"])
                );
-            yield return downloadInfo;
          }
       }
 
@@ -170,16 +168,15 @@ namespace ProSightPC.Shared
 
       public string ExportCandidateWarehouses(string tempFolder, string outputFolder, string fileName, ICollection<string> candidateWarehouses)
       {
-         var xmlFileFolder = tempFolder;
          // The temp folder holds one XML file per warehouse and is removed recursively after
          // zipping, so it should not point at a folder holding other files.
-         Directory.CreateDirectory(xmlFileFolder);
+         Directory.CreateDirectory(tempFolder);
          var fullFilePath = Path.Combine(outputFolder, fileName);
          IList<string> xmlFiles = new List<string>();
          foreach (var database in candidateWarehouses)
          {
             var ds = GetDbInfoDataSet(new[] { database });
-            var xmlFile = Path.Combine(xmlFileFolder, database + ".xml");
+            var xmlFile = Path.Combine(tempFolder, database + ".xml");
             ds.WriteXml(xmlFile);
             xmlFiles.Add(xmlFile);
          }
@@ -191,7 +188,7 @@ namespace ProSightPC.Shared
          // The archive holds the XML index rows together with the database folders, which
          // ImportCandidateWarehouse expects as a pair.
          new FileZipper().ZipFiles(xmlFiles.Concat(databaseFolders), fullFilePath);
-         Directory.Delete(xmlFileFolder, true);
+         Directory.Delete(tempFolder, true);
 
          return fullFilePath;
       }
@@ -390,7 +387,7 @@ namespace ProSightPC.Shared
       public DataTable GetFixedModDataTable()
       {
          var table = new DataTable("Fixed Mods");
-         var modAdapter = (DbDataAdapter)GetFixedModDataAdapter();
+         var modAdapter = GetFixedModDataAdapter();
          modAdapter.FillSchema(table, SchemaType.Source);
 
          // Column 0 is the ID. Hiding it, making it read-only and letting the table generate
@@ -439,7 +436,7 @@ FROM fixed_mod_info";
       public DataTable GetTerminalModDataTable()
       {
          var table = new DataTable("Fixed Mods");
-         var modAdapter = (DbDataAdapter)GetTerminalModDataAdapter();
+         var modAdapter = GetTerminalModDataAdapter();
          modAdapter.FillSchema(table, SchemaType.Source);
 
          table.Columns[0].ColumnMapping = MappingType.Hidden;

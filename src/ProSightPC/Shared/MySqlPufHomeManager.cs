@@ -669,7 +669,7 @@ namespace ProSightPC.Shared
 
                     mySqlTransaction.Commit();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     mySqlTransaction.Rollback();
                     throw;
@@ -967,7 +967,6 @@ namespace ProSightPC.Shared
                 lambdaS = DBNull.Value;
             if (double.IsNaN(hit.Score["z_score"]))
                 zscoreS = DBNull.Value;
-            string description = hit.Description;
 
             string sql = @"INSERT INTO hit 
                                         (ph_results_id, hit_hierarchy, theoretical_mass, mass_difference_da, mass_difference_ppm, score_mcluckey, 
@@ -992,7 +991,7 @@ namespace ProSightPC.Shared
             parameters.Add("?matching_frag_total", hit.MatchingFragmentList.TotalIons);
             parameters.Add("?matching_gene_id", hit.MatchingGeneID);
             parameters.Add("?protein_form", hit.ProteinForm);
-            parameters.Add("?description", description);
+            parameters.Add("?description", hit.Description);
             parameters.Add("?basic_seq", hit.BasicSeq);
             parameters.Add("?signalp", hit.SignalP.ToString());
             parameters.Add("?propep", hit.Propep.ToString());
@@ -1062,13 +1061,12 @@ namespace ProSightPC.Shared
         private void AddSequenceTagHit(int phResultsId, string hitHier, SequenceTagHit hit, MySqlConnection mySqlConnection, MySqlTransaction mySqlTransaction)
         {
             string sql = @"INSERT INTO hit (ph_results_id, hit_hierarchy, hit_id, description, matching_gene_id, seqtag_score, ms_resid, ms_format, ms_display) VALUES";
-            string description = hit.Description;
             sql += " (?ph_results_id, ?hit_hierarchy, ?hit_id, ?description, ?matching_gene_id, ?seqtag_score, ?ms_resid, ?ms_format, ?ms_display)";
             IDictionary<string, object> parameters = new Dictionary<string, object>();
             parameters.Add("?ph_results_id", phResultsId);
             parameters.Add("?hit_hierarchy", hitHier);
             parameters.Add("?hit_id", hit.ID);
-            parameters.Add("?description", description);
+            parameters.Add("?description", hit.Description);
             parameters.Add("?matching_gene_id", hit.MatchingGeneID);
             parameters.Add("?seqtag_score", hit.Score);
             parameters.Add("?ms_resid", hit.MatchingSequence.Resid);
@@ -1185,13 +1183,12 @@ namespace ProSightPC.Shared
 
         public IEnumerable<string> ExportPufHome(string tempFolder, ICollection<string> pufhomes)
         {
-            var pufhomeFolder = tempFolder;
-            Directory.CreateDirectory(pufhomeFolder);
+            Directory.CreateDirectory(tempFolder);
 
             IList<string> outputFolders = new List<string>();
             foreach (var pufhome in pufhomes)
             {
-                var puftableFolder = Path.Combine(pufhomeFolder, pufhome);
+                var puftableFolder = Path.Combine(tempFolder, pufhome);
                 Directory.CreateDirectory(puftableFolder);
 
                 using (var mySqlConnection = GetOpenMySqlConnection(pufhome))

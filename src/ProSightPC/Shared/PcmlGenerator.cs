@@ -43,10 +43,8 @@ namespace ProSightPC.Shared
             MassType precursorMassType,
             string tempFile)
         {
-            // The instance created on the next line is replaced by the result of SaveState2.
             var serializer = new XmlSerializer(typeof(pcsDataSet10));
-            var doc = new pcsDataSet10();
-            doc = SaveState2(hit, fragmentTolerance, candidate, infoProvider, pufExperiment, precursorMass,
+            var doc = SaveState2(hit, fragmentTolerance, candidate, infoProvider, pufExperiment, precursorMass,
                 precursorMassType);
             using (TextWriter writer = new Utf8StringWriter())
             {
@@ -158,7 +156,7 @@ namespace ProSightPC.Shared
             {
                 mass = precursorMass,
                 type = precursorMassType == MassType.Monoisotopic ? massType.monoisotopic : massType.average,
-                charge = Convert.ToInt32(0)
+                charge = 0
             };
 
             //Fragments
@@ -180,7 +178,7 @@ namespace ProSightPC.Shared
                 experiment.observations.fragmentList.fragment[fragCount] = new pcsDataSetExperimentObservationsFragmentListFragment
                 {
                     id = Convert.ToUInt32(fragCount + 1),
-                    mass = (Convert.ToDouble(fragment.MonoisotopicMass)),
+                    mass = fragment.MonoisotopicMass,
                     intensity = fragment.Intensity
                 };
                 fragCount++;

@@ -188,8 +188,7 @@ namespace ProSightPC.Shared
                     // The residue is resolved per row through GetAminoAcid, so it honours
                     // AminoAcidProvider.
                     IResidue aminoAcid = GetAminoAcid(aminoAcidSymbol);
-                    var fixedModification = new FixedModification(xmlTag, prettyName, aminoAcid, monoMass, avgMass);
-                    yield return fixedModification;
+                    yield return new FixedModification(xmlTag, prettyName, aminoAcid, monoMass, avgMass);
                 }
             }
         }

@@ -149,8 +149,6 @@ select (select count(*) from project) as ProjectCount,
 
             foreach (string pufHome in GetAllPufHomes())
             {
-                var file = new FileInfo(Path.Combine(DatabasesLocation, pufHome + PufHomeExtension));
-
                 foreach (DataRow row in GetDataTableFromQuery(pufHome + PufHomeExtension, query).Rows)
                 {
                     yield return new PufHomeSummary(pufHome, pufHome, row["ProjectCount"].GetSafe(0), row["FileCount"].GetSafe(0), row["ExperimentCount"].GetSafe(0));
@@ -340,9 +338,8 @@ select (select count(*) from project) as ProjectCount,
 
             foreach (DataRow dataRow in GetDataTableFromQuery(candidateWarehouse + WarehouseExtension, query).Rows)
             {
-                var modificationId = new ModificationIdentifier(dataRow["ModificationSetId"].ToString(),
-                                                                Convert.ToInt32(dataRow["ModificationId"]));
-                yield return modificationId;
+                yield return new ModificationIdentifier(dataRow["ModificationSetId"].ToString(),
+                                                        Convert.ToInt32(dataRow["ModificationId"]));
             }
         }
 

@@ -207,16 +207,6 @@ namespace ProSightPC.Shared.HT
         public libPUF.Search GetSearch(ITargetHistory targetHistory,
             IProSightExtendedCoreInformationProvider mySqlStandardInformationProvider)
         {
-            GRAMSearchParameters gramParameters = null;
-            GRAMSearch gramSearch = new GRAMSearch();
-
-            if (_searchParameters is GRAMSearchParameters)
-            {
-                gramParameters = _searchParameters as GRAMSearchParameters;
-                GRAMSearchParameters gramSearchClone = (GRAMSearchParameters) gramParameters.Clone();
-                gramSearch.SearchParameters = gramSearchClone;
-            }
-
             ICollection<FragmentCoverage> fragmentCoverages =
                 targetHistory.ProcessedNodes.Single((IProcessedNode p) => p.Node == this).Results;
 
