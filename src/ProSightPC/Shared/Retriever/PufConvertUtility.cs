@@ -146,7 +146,7 @@ namespace ProSightPC.Shared.Retriever
                 libPUF.ISpDatabase converted = pufSearchParameters as libPUF.ISpDatabase;
                 // The warehouse file is resolved as "<location>/<InternalName>.pscw", e.g. folder
                 // "C:\db" and name "human" give "C:\db\human.pscw".
-                string filepath = Path.Combine(location, converted.Database.InternalName + ".pscw");
+                string filepath = Path.Combine(location, converted.Database.InternalName + SQLiteManagerBase.WarehouseExtension);
 
                 bool includeDecoys = false;
 
