@@ -21,14 +21,12 @@ namespace libPUF
         public abstract ISearchParameters getSearchParameters();
     }
 
-    public class AbsoluteMassSearch : Search
+    /// <summary>
+    /// A search kind with its own parameter class.
+    /// </summary>
+    public abstract class Search<TParameters> : Search where TParameters : ISearchParameters
     {
-        public override string Type
-        {
-            get { return "absolute_mass"; }
-        }
-
-        public AbsoluteMassSearchParameters SearchParameters { get; set; }
+        public TParameters SearchParameters { get; set; }
 
         public override ISearchParameters getSearchParameters()
         {
@@ -36,90 +34,63 @@ namespace libPUF
         }
     }
 
-    public class BiomarkerSearch : Search
+    public class AbsoluteMassSearch : Search<AbsoluteMassSearchParameters>
+    {
+        public override string Type
+        {
+            get { return "absolute_mass"; }
+        }
+    }
+
+    public class BiomarkerSearch : Search<BiomarkerSearchParameters>
     {
         public override string Type
         {
             get { return "biomarker"; }
-        }
-
-        public BiomarkerSearchParameters SearchParameters { get; set; }
-
-        public override ISearchParameters getSearchParameters()
-        {
-            return SearchParameters;
         }
     }
 
     /// <summary>
     /// Gene-restricted absolute mass search.
     /// </summary>
-    public class GRAMSearch : Search
+    public class GRAMSearch : Search<GRAMSearchParameters>
     {
         public override string Type
         {
             get { return "gram"; }
-        }
-
-        public GRAMSearchParameters SearchParameters { get; set; }
-
-        public override ISearchParameters getSearchParameters()
-        {
-            return SearchParameters;
         }
     }
 
     /// <summary>
     /// Gene-restricted biomarker search.
     /// </summary>
-    public class GRBMSearch : Search
+    public class GRBMSearch : Search<GRBMSearchParameters>
     {
         public override string Type
         {
             get { return "grbm"; }
         }
-
-        public GRBMSearchParameters SearchParameters { get; set; }
-
-        public override ISearchParameters getSearchParameters()
-        {
-            return SearchParameters;
-        }
     }
 
-    public class SingleProteinSearch : Search
+    public class SingleProteinSearch : Search<SingleProteinSearchParameters>
     {
         public override string Type
         {
             get { return "single_protein"; }
-        }
-
-        public SingleProteinSearchParameters SearchParameters { get; set; }
-
-        public override ISearchParameters getSearchParameters()
-        {
-            return SearchParameters;
         }
     }
 
     /// <summary>
     /// Sequence-tag search, which also keeps the tags it compiled.
     /// </summary>
-    public class SequenceTagSearch : Search
+    public class SequenceTagSearch : Search<SequenceTagSearchParameters>
     {
         public override string Type
         {
             get { return "sequence_tag"; }
         }
 
-        public SequenceTagSearchParameters SearchParameters { get; set; }
-
         public TagList TagList { get; set; }
-
-        public override ISearchParameters getSearchParameters()
-        {
-            return SearchParameters;
-        }
     }
 
     /// <summary>
